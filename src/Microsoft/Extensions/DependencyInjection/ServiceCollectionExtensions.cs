@@ -1,5 +1,6 @@
 using CacheManager.Core;
 using Microsoft.Extensions.Configuration;
+using RenneVik.Caching;
 using System;
 using System.Linq;
 
@@ -10,6 +11,18 @@ namespace Microsoft.Extensions.DependencyInjection;
 /// </summary>
 public static class ServiceCollectionExtensions
 {
+    /// <summary>
+    /// 注册缓存服务：连接池、默认缓存与分布式锁（单例）；缓存管理器由调用方注册
+    /// </summary>
+    /// <param name="services"></param>
+    /// <returns></returns>
+    public static IServiceCollection AddCaching(this IServiceCollection services)
+    {
+        services.AddSingleton<IConnectionPool, ConnectionPool>();
+        services.AddSingleton<BaseCache, DefaultCache>();
+        services.AddSingleton<IDistributedLock, DistributedLock>();
+        return services;
+    }
 
     /// <summary>
     /// 是否有指定缓存类型

@@ -33,9 +33,10 @@ public class ConfigurationTests
     {
         Assert.StartsWith("a:1,", new RedisOptions("Data Source=b:2;Host=a:1").ConnectionString);
         Assert.StartsWith("b:2,", new RedisOptions("b:2；Db=1").ConnectionString);
-        Assert.Contains("abortConnect=true", new RedisOptions("a:1;AbortOnConnectFail=true").ConnectionString);
+        var renamed = new RedisOptions("a:1;AbortOnConnectFail=true").ConnectionString;
+        Assert.Contains("abortConnect=true", renamed);
+        Assert.DoesNotContain("AbortOnConnectFail", renamed);
         Assert.Contains("abortConnect=false", new RedisOptions("a:1;abortConnect=false;AbortOnConnectFail=true").ConnectionString);
-        Assert.DoesNotContain("AbortOnConnectFail", new RedisOptions("a:1;AbortOnConnectFail=true").ConnectionString);
         Assert.Equal("localhost:6379", new RedisOptions(" ").ConnectionString);
     }
 

@@ -19,25 +19,26 @@ namespace System;
 
             connectionString = connectionString?.Trim();
 
-            // A setting is only seen as present when written after a comma, so one placed first in
-            // the string is added again.
-            if (connectionString.IndexOf(",abortConnect", StringComparison.OrdinalIgnoreCase) < 0)
+            // The name of each setting, so one is seen as present wherever it stands and however it
+            // is spaced.
+            var names = new HashSet<string>(connectionString.Split(',').Select(part => part.Split('=')[0].Trim()), StringComparer.OrdinalIgnoreCase);
+            if (!names.Contains("abortConnect"))
             {
                 // Trailing commas are trimmed before each append so no empty ",," segment is made.
                 connectionString = connectionString.TrimEnd(',') + ",abortConnect=false";
             }
 
-            if (connectionString.IndexOf(",connectTimeout", StringComparison.OrdinalIgnoreCase) < 0)
+            if (!names.Contains("connectTimeout"))
             {
                 connectionString = connectionString.TrimEnd(',') + ",connectTimeout=15000";
             }
 
-            if (connectionString.IndexOf(",syncTimeout", StringComparison.OrdinalIgnoreCase) < 0)
+            if (!names.Contains("syncTimeout"))
             {
                 connectionString = connectionString.TrimEnd(',') + ",syncTimeout=5000";
             }
 
-            if (connectionString.IndexOf(",responseTimeout", StringComparison.OrdinalIgnoreCase) < 0)
+            if (!names.Contains("responseTimeout"))
             {
                 connectionString = connectionString.TrimEnd(',') + ",responseTimeout=15000";
             }

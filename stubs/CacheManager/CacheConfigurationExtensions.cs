@@ -18,8 +18,15 @@ public class CacheConfiguration
 public static class CacheConfigurationExtensions
 {
     /// <summary>
-    /// "cacheManagers" 下每个子节一项，名称取自其 "name"
+    /// "cacheManagers" 下每个子节一项，名称取自其 "name"；没有该配置节时抛出异常
     /// </summary>
-    public static IEnumerable<CacheConfiguration> GetCacheConfigurations(this IConfiguration configuration) =>
-        configuration.GetSection("cacheManagers").GetChildren().Select(item => new CacheConfiguration { Name = item["name"] }).ToList();
+    public static IEnumerable<CacheConfiguration> GetCacheConfigurations(this IConfiguration configuration)
+    {
+        var section = configuration.GetSection("cacheManagers");
+        if (!section.Exists())
+        {
+            throw new InvalidOperationException("No 'cacheManagers' section found in the configuration.");
+        }
+        return section.GetChildren().Select(item => new CacheConfiguration { Name = item["name"] }).ToList();
+    }
 }

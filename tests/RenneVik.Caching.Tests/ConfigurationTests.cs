@@ -14,6 +14,7 @@ public class ConfigurationTests
         Assert.False(configured.HasCache("memory"));
 
         Assert.False(Host.Build(new()).Services.HasCache("redis"));
+        Assert.False(Host.Build(Host.Redis).Services.HasCache("redis"));
     }
 
     [Fact]
@@ -38,6 +39,7 @@ public class ConfigurationTests
         Assert.DoesNotContain("AbortOnConnectFail", renamed);
         Assert.Contains("abortConnect=false", new RedisOptions("a:1;abortConnect=false;AbortOnConnectFail=true").ConnectionString);
         Assert.Equal("localhost:6379", new RedisOptions(" ").ConnectionString);
+        Assert.Contains("password=abc==", new RedisOptions("a:1;password=abc==").ConnectionString);
     }
 
     [Fact]

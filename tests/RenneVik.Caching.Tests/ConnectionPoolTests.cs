@@ -15,6 +15,21 @@ public class ConnectionPoolTests
     }
 
     [Fact]
+    public async Task AReplacedDisconnectedMultiplexerIsDisposed()
+    {
+        var pool = Host.Get<IConnectionPool>(new()
+        {
+            ["CacheOptions:DistributedCache:ConnectionString"] = "127.0.0.1:1,connectTimeout=100,syncTimeout=100",
+        });
+
+        var first = pool.Connect();
+        var second = await pool.ConnectAsync();
+        pool.Connect();
+        Assert.Throws<ObjectDisposedException>(() => first.GetDatabase().Ping());
+        Assert.Throws<ObjectDisposedException>(() => second.GetDatabase().Ping());
+    }
+
+    [Fact]
     public void EachKindHasItsOwnInstanceName()
     {
         var pool = Host.Get<IConnectionPool>(Host.Redis);
@@ -44,6 +59,13 @@ public class ConnectionPoolTests
         {
             ["CacheOptions:TokenConnection"] = "Host=127.0.0.1:6379",
         }).InstanceName());
+
+        var given = StackExchange.Redis.ConfigurationOptions.Parse(Host.Get<IConnectionPool>(new()
+        {
+            ["CacheOptions:DistributedCache:ConnectionString"] = "abortConnect=true,127.0.0.1:6379, syncTimeout=1000",
+        }).GetRegion().ConnectionString);
+        Assert.True(given.AbortOnConnectFail);
+        Assert.Equal(1000, given.SyncTimeout);
 
         var none = Host.Get<IConnectionPool>(new() { ["CacheOptions:DistributedCache:InstanceName"] = "App" });
         Assert.Null(none.GetRegion());

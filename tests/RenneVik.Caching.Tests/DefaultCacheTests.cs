@@ -25,6 +25,9 @@ public class DefaultCacheTests
     {
         Assert.True(_cache.Store<string>(_key, null, CacheType.Cache, _region, ExpirationMode.Default, TimeSpan.Zero));
         Assert.False(_cache.Exist(_key, CacheType.Cache, _region));
+        _cache.Store(_key, "value", CacheType.Cache, _region, ExpirationMode.Default, TimeSpan.Zero);
+        Assert.True(_cache.Store<string>(_key, null, CacheType.Cache, _region, ExpirationMode.Default, TimeSpan.Zero));
+        Assert.Null(_cache.Retrieve<string>(_key, CacheType.Cache, _region));
 
         Assert.Throws<ArgumentOutOfRangeException>(() => _cache.Store(_key, "value", CacheType.Cache, _region, ExpirationMode.Sliding, TimeSpan.Zero));
         Assert.Throws<ArgumentOutOfRangeException>(() => _cache.Store(_key, "value", CacheType.Cache, _region, ExpirationMode.Absolute, TimeSpan.Zero));

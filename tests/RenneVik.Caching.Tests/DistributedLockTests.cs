@@ -55,5 +55,6 @@ public class DistributedLockTests
 
         await held.DisposeAsync();
         Assert.False(_database.KeyExists(held.LockKey));
+        held.Dispose();
     }
 }

@@ -119,7 +119,8 @@ public class ConnectionPool : IConnectionPool, IDisposable
             {
                 return connection.GetDatabase();
             });
-            database = rennevikDatabase;
+            // A database still bound to a replaced multiplexer is not used; the locked path rebinds it.
+            database = rennevikDatabase.Multiplexer == connection ? rennevikDatabase : null;
         }
         // Fast path with no locking when a connected multiplexer and its database already exist.
         if (database != null && connection != null && connection.IsConnected)
@@ -140,7 +141,7 @@ public class ConnectionPool : IConnectionPool, IDisposable
                 if (region != null && region.EndPoints != null && region.EndPoints.Count > 0)
                 {
                     // Replaces a shared multiplexer only when it is disconnected; the old one is
-                    // not closed here.
+                    // disposed.
                     connection = _connections.AddOrUpdate(region.EndPoints,
                          ep =>
                          {
@@ -150,6 +151,7 @@ public class ConnectionPool : IConnectionPool, IDisposable
                         {
                             if (!conn.IsConnected)
                             {
+                                conn.Dispose();
                                 conn = StackExchange.Redis.ConnectionMultiplexer.Connect(Parse(region.ConnectionString), Console.Out);
                             }
                             return conn;
@@ -199,7 +201,8 @@ public class ConnectionPool : IConnectionPool, IDisposable
             {
                 return connection.GetDatabase();
             });
-            database = rennevikDatabase;
+            // A database still bound to a replaced multiplexer is not used; the locked path rebinds it.
+            database = rennevikDatabase.Multiplexer == connection ? rennevikDatabase : null;
         }
         if (database != null && connection != null && connection.IsConnected)
         {
@@ -226,6 +229,7 @@ public class ConnectionPool : IConnectionPool, IDisposable
                         {
                             if (!conn.IsConnected)
                             {
+                                conn.Dispose();
                                 conn = StackExchange.Redis.ConnectionMultiplexer.Connect(Parse(region.ConnectionString), Console.Out);
                             }
                             return conn;
@@ -360,10 +364,18 @@ public class ConnectionPool : IConnectionPool, IDisposable
             if (region != null && region.EndPoints != null && region.EndPoints.Count > 0)
             {
                 // Just reuse the multiplexer for the same server configuration.
-                return _connections.GetOrAdd(region.EndPoints, ep =>
+                StackExchange.Redis.ConnectionMultiplexer created = null;
+                var connection = _connections.GetOrAdd(region.EndPoints, ep =>
                {
-                   return StackExchange.Redis.ConnectionMultiplexer.Connect(Parse(region.ConnectionString), Console.Out);
+                   return created = StackExchange.Redis.ConnectionMultiplexer.Connect(Parse(region.ConnectionString), Console.Out);
                });
+                // GetOrAdd may run the factory for several callers at once; a multiplexer that was
+                // not kept is disposed.
+                if (created != null && created != connection)
+                {
+                    created.Dispose();
+                }
+                return connection;
             }
             return null;
         }

@@ -119,9 +119,19 @@ public class DefaultCache : BaseCache
 
     public override bool Store<TValue>(string key, TValue value, CacheType type, string region, CacheManager.Core.ExpirationMode mode, TimeSpan expiration)
     {
-        // A default value, such as null or 0, is not stored and still counts as success.
+        // A default value, such as null or 0, is not stored and still counts as success; an entry the
+        // key already holds is removed, so readers get the default and not the old value.
         if (EqualityComparer<TValue>.Default.Equals(value, default(TValue)))
         {
+            region = GetRegion(type, region);
+            if (string.IsNullOrWhiteSpace(region))
+            {
+                this.GetCacheManager<TValue>().Remove(key);
+            }
+            else
+            {
+                this.GetCacheManager<TValue>().Remove(key, region);
+            }
             return true;
         }
         bool updated = false;
@@ -307,10 +317,11 @@ public class DefaultCache : BaseCache
         {
             region = region.Trim('.', ':');
         }
-        // If the caller's region already starts with the prefix, it is stripped, e.g. prefix
-        // "Dev:App:Caching" with region "Dev:App:Caching:users" gives "Dev:App:Caching:users", not
-        // a doubled prefix.
-        if (!string.IsNullOrWhiteSpace(hostRedisRegion) && !string.IsNullOrWhiteSpace(region) && region.StartsWith(hostRedisRegion, StringComparison.OrdinalIgnoreCase))
+        // If the caller's region already starts with the prefix and a separator, it is stripped, e.g.
+        // prefix "Dev:App:Caching" with region "Dev:App:Caching:users" gives "Dev:App:Caching:users",
+        // not a doubled prefix, while "Dev:App:CachingUsers" is kept whole.
+        if (!string.IsNullOrWhiteSpace(hostRedisRegion) && !string.IsNullOrWhiteSpace(region) && region.StartsWith(hostRedisRegion, StringComparison.OrdinalIgnoreCase)
+            && (region.Length == hostRedisRegion.Length || region[hostRedisRegion.Length] is '.' or ':'))
         {
             region = region.Substring(hostRedisRegion.Length, region.Length - hostRedisRegion.Length).Trim('.', ':');
         }

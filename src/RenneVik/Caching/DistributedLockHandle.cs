@@ -154,12 +154,14 @@ public class DistributedLockHandle : IDistributedLockHandle, IDisposable, IAsync
     /// </summary>
     private async Task StopWatchdogAsync()
     {
-        if (_watchdogTimer != null)
+        // The field is taken and cleared in one step, so the timer thread and a release never both
+        // dispose the timer or find it null between check and use.
+        var watchdogTimer = Interlocked.Exchange(ref _watchdogTimer, null);
+        if (watchdogTimer != null)
         {
             // The timer is disposed before the release script runs so that no renewal can
             // re-extend the key after it has been deleted.
-            await _watchdogTimer.DisposeAsync();
-            _watchdogTimer = null;
+            await watchdogTimer.DisposeAsync();
         }
     }
 
@@ -169,7 +171,12 @@ public class DistributedLockHandle : IDistributedLockHandle, IDisposable, IAsync
     public void Release()
     {
         // The semaphore serializes Release and ReleaseAsync so that concurrent callers run the
-        // release script at most once.
+        // release script at most once; a released handle returns before it, so a second Dispose
+        // does not wait on the disposed semaphore.
+        if (_disposed)
+        {
+            return;
+        }
         _releaseSemaphore.Wait();
         try
         {
@@ -199,6 +206,10 @@ public class DistributedLockHandle : IDistributedLockHandle, IDisposable, IAsync
     /// </summary>
     public async Task ReleaseAsync()
     {
+        if (_disposed)
+        {
+            return;
+        }
         await _releaseSemaphore.WaitAsync();
         try
         {
@@ -226,8 +237,8 @@ public class DistributedLockHandle : IDistributedLockHandle, IDisposable, IAsync
     public void Dispose()
     {
         Release();
-        // The semaphore is disposed after Release, so calling Release or ReleaseAsync on a
-        // disposed handle throws ObjectDisposedException rather than returning quietly.
+        // The semaphore is disposed after Release; Release, ReleaseAsync or Dispose on a disposed
+        // handle then return quietly, since the lock is already released.
         _releaseSemaphore.Dispose();
         GC.SuppressFinalize(this);
     }

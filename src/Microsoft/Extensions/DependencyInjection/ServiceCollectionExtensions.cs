@@ -38,7 +38,9 @@ public static class ServiceCollectionExtensions
     /// </summary>
     private static bool HasCache(string typeName)
     {
-        if (HasCacheManager())
+        // Cache configurations are read only from a "cacheManagers" section, so without one no name
+        // is configured.
+        if (HasCacheManager() && Furion.App.Configuration.Exists("cacheManagers"))
         {
             var cacheConfigurations = Furion.App.Configuration.GetCacheConfigurations();
 

@@ -77,9 +77,9 @@ public class RedisOptions : IOptions<RedisOptions>
             {
                 if (!string.IsNullOrWhiteSpace(cStr))
                 {
-                    // RemoveEmptyEntries drops a trailing "=", and anything after a second "=" is
-                    // lost, so "a=b=c" keeps only "b".
-                    paramPari = cStr.Split(new char[1] { '=' }, StringSplitOptions.RemoveEmptyEntries);
+                    // Split at the first "=" only, so a value keeps its own "=", e.g. "a=b=c" gives
+                    // "b=c"; RemoveEmptyEntries drops a trailing "=".
+                    paramPari = cStr.Split(new char[1] { '=' }, 2, StringSplitOptions.RemoveEmptyEntries);
                     if (paramPari.Length > 1)
                     {
                         // A key that appears twice throws ArgumentException, since Add does not

@@ -67,7 +67,7 @@ public class RedisOptions : IOptions<RedisOptions>
         if (!string.IsNullOrWhiteSpace(connectionString))
         {
             IDictionary<string, string> connections = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
-            string[] paramPari = null;
+            string[] paramPair = null;
             // Both the ASCII and the full-width semicolon are accepted as separators.
             foreach (string cStr in connectionString.Split(new char[]
                  {
@@ -79,18 +79,18 @@ public class RedisOptions : IOptions<RedisOptions>
                 {
                     // Split at the first "=" only, so a value keeps its own "=", e.g. "a=b=c" gives
                     // "b=c"; RemoveEmptyEntries drops a trailing "=".
-                    paramPari = cStr.Split(new char[1] { '=' }, 2, StringSplitOptions.RemoveEmptyEntries);
-                    if (paramPari.Length > 1)
+                    paramPair = cStr.Split(new char[1] { '=' }, 2, StringSplitOptions.RemoveEmptyEntries);
+                    if (paramPair.Length > 1)
                     {
                         // A key that appears twice throws ArgumentException, since Add does not
                         // overwrite; keys are compared ignoring case.
-                        connections.Add(paramPari[0], paramPari[1]);
+                        connections.Add(paramPair[0], paramPair[1]);
                     }
                     else if (!connections.ContainsKey("Host") && !connections.ContainsKey("Data Source"))
                     {
                         // A bare segment without "=" becomes the host, but only when no host or
                         // data source has been recorded yet; later bare segments are dropped.
-                        connections.Add("Host", paramPari[0]);
+                        connections.Add("Host", paramPair[0]);
                     }
                 }
             }

@@ -8,34 +8,34 @@ namespace System.Collections.Generic;
         /// Adds the same four Redis defaults as the string version to a key/value form, leaving
         /// keys already present as they are.
         /// </summary>
-        public static void AppendRedisTimeout(this IDictionary<string, string> connectionString)
+        public static void AppendRedisTimeout(this IDictionary<string, string> connections)
         {
             // A null dictionary is left alone.
-            if (connectionString == null)
+            if (connections == null)
             {
                 return;
             }
 
             // ContainsKey follows the dictionary's own comparer, so a key in different case counts
             // as absent unless that comparer ignores case.
-            if (!connectionString.ContainsKey("abortConnect"))
+            if (!connections.ContainsKey("abortConnect"))
             {
-                connectionString.Add("abortConnect", "false");
+                connections.Add("abortConnect", "false");
             }
 
-            if (!connectionString.ContainsKey("connectTimeout"))
+            if (!connections.ContainsKey("connectTimeout"))
             {
-                connectionString.Add("connectTimeout", "15000");
+                connections.Add("connectTimeout", "15000");
             }
 
-            if (!connectionString.ContainsKey("syncTimeout"))
+            if (!connections.ContainsKey("syncTimeout"))
             {
-                connectionString.Add("syncTimeout", "5000");
+                connections.Add("syncTimeout", "5000");
             }
 
-            if (!connectionString.ContainsKey("responseTimeout"))
+            if (!connections.ContainsKey("responseTimeout"))
             {
-                connectionString.Add("responseTimeout", "15000");
+                connections.Add("responseTimeout", "15000");
             }
         }
  }

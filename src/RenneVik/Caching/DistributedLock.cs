@@ -5,7 +5,6 @@ using StackExchange.Redis;
 using System;
 using System.Threading;
 using System.Threading.Tasks;
-using RenneVik.Caching;
 
 namespace RenneVik.Caching;
 

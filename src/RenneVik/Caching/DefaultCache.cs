@@ -264,15 +264,12 @@ public class DefaultCache : BaseCache
     {
         if (_cacheManagers != null)
         {
-            IDisposable disposable = null;
             foreach (var item in _cacheManagers.Items)
             {
-                disposable = item.Value as IDisposable;
-                if (disposable != null)
+                if (item.Value is IDisposable disposable)
                 {
                     disposable.Dispose();
                 }
-                disposable = null;
             }
             _cacheManagers.Clear();
         }
